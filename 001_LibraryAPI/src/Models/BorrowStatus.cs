@@ -1,0 +1,9 @@
+namespace LibraryAPI.Models
+{
+    public enum BorrowStatus
+    {
+        Active,
+        Returned,
+        Overdue
+    }
+}
