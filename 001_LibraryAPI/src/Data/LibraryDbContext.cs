@@ -9,6 +9,11 @@ namespace LibraryAPI.Data
         public DbSet<Book> Books { get; set; }
         public DbSet<BorrowRecord> BorrowRecords { get; set; }
 
+        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
+        {
+            optionsBuilder.UseSqlite("Data Source=library.db");
+        }
+
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
             // Configure cascading deletes:

@@ -2,27 +2,23 @@ using System.ComponentModel.DataAnnotations;
 
 namespace LibraryAPI.Models;
 
-public enum BorrowStatus
-{
-    Active,
-    Returned,
-    Overdue
-}
-
 public class BorrowRecord
 {
-    public int Id { get; set; }
+    public int BorrowRecordId { get; set; }
 
     [Required]
     [MaxLength(150)]
     public string BorrowerName { get; set; } = string.Empty;
+
+    [MaxLength(50)]
+    public string? BorrowerIdNumber { get; set; }
 
     [MaxLength(255)]
     public string? BorrowerEmail { get; set; }
 
     public DateTime BorrowDate { get; set; } = DateTime.UtcNow;
 
-    public DateTime DueDate { get; set; }
+    public DateTime ExpectedReturnDate { get; set; }
 
     public DateTime? ReturnDate { get; set; }
 

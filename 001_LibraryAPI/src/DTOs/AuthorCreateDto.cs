@@ -1,0 +1,10 @@
+namespace LibraryAPI.DTOs
+{
+    public class AuthorCreateDto
+    {
+        public string FullName { get; set; } = string.Empty;
+        public string? Nationality { get; set; }
+        public string? Biography { get; set; }
+        public DateTime? DateOfBirth { get; set; }
+    }
+}
