@@ -103,8 +103,7 @@ namespace LibraryAPI.Tests
             Assert.Equal(HttpStatusCode.BadRequest, (await api.Client.PutAsJsonAsync($"/api/books/{classic.BookId}", Moved(classic))).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await api.Client.PutAsJsonAsync($"/api/books/{novel.BookId}", Moved(novel))).StatusCode);
 
-            await api.Client.PutAsJsonAsync($"/api/borrowrecords/{record.BorrowRecordId}",
-                new { borrowerName = record.BorrowerName, returnDate = DateTime.Now });
+            await api.ReturnAsync(record);
             Assert.Equal(HttpStatusCode.OK, (await api.Client.PutAsJsonAsync($"/api/books/{classic.BookId}", Moved(classic))).StatusCode);
         }
 

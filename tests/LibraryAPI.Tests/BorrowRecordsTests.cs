@@ -40,8 +40,7 @@ namespace LibraryAPI.Tests
             var active = await api.BorrowAsync(book.BookId, DateTime.Now.AddDays(7));
             var overdue = await api.BorrowAsync(book.BookId, DateTime.Now.AddDays(-1));
             var returned = await api.BorrowAsync(book.BookId, DateTime.Now.AddDays(-1));
-            await api.Client.PutAsJsonAsync($"/api/borrowrecords/{returned.BorrowRecordId}",
-                new { borrowerName = returned.BorrowerName, returnDate = DateTime.Now });
+            await api.ReturnAsync(returned);
 
             async Task<BorrowRecordDto> Get(BorrowRecordDto record) =>
                 (await api.Client.GetFromJsonAsync<BorrowRecordDto>($"/api/borrowrecords/{record.BorrowRecordId}"))!;
@@ -70,7 +69,7 @@ namespace LibraryAPI.Tests
             Assert.Equal(HttpStatusCode.BadRequest, unknownBook.StatusCode);
 
             var record = await first.Content.ReadFromJsonAsync<BorrowRecordDto>();
-            await api.Client.PutAsJsonAsync($"/api/borrowrecords/{record!.BorrowRecordId}", new { borrowerName = "First", returnDate = DateTime.Now });
+            await api.ReturnAsync(record!);
             await api.BorrowAsync(book.BookId, DateTime.Now.AddDays(7), "Second");
         }
 
@@ -129,8 +128,7 @@ namespace LibraryAPI.Tests
             var overdue = await api.BorrowAsync(book.BookId, DateTime.Now.AddDays(-3));
             var returned = await api.BorrowAsync(book.BookId, DateTime.Now.AddDays(-3));
             var notDue = await api.BorrowAsync(book.BookId, DateTime.Now.AddDays(3));
-            await api.Client.PutAsJsonAsync($"/api/borrowrecords/{returned.BorrowRecordId}",
-                new { borrowerName = returned.BorrowerName, returnDate = DateTime.Now });
+            await api.ReturnAsync(returned);
 
             var report = await api.Client.GetFromJsonAsync<List<OverdueReportItemDto>>("/api/borrowrecords/overdue-report");
 

@@ -46,6 +46,13 @@ namespace LibraryAPI.Tests
             return (await response.Content.ReadFromJsonAsync<BorrowRecordDto>())!;
         }
 
+        public async Task ReturnAsync(BorrowRecordDto record)
+        {
+            var response = await Client.PutAsJsonAsync($"/api/borrowrecords/{record.BorrowRecordId}",
+                new { borrowerName = record.BorrowerName, returnDate = DateTime.Now });
+            response.EnsureSuccessStatusCode();
+        }
+
         public void Dispose()
         {
             Client.Dispose();
