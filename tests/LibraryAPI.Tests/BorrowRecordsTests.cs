@@ -74,7 +74,7 @@ namespace LibraryAPI.Tests
         }
 
         [Fact]
-        public async Task UpdateBorrowRecordReturnsItAndRejectsBothDatesAtOnce()
+        public async Task UpdateBorrowRecordReturnsItKeepsItReturnedOnEditAndRejectsBothDatesAtOnce()
         {
             var book = await NewBookAsync();
             var record = await api.BorrowAsync(book.BookId, DateTime.Now.AddDays(-2), "Returner");
@@ -89,6 +89,11 @@ namespace LibraryAPI.Tests
             var fetched = await api.Client.GetFromJsonAsync<BorrowRecordDto>(url);
             Assert.Equal("Returned", fetched!.Status);
             Assert.NotNull(fetched.ReturnDate);
+
+            var edited = await api.Client.PutAsJsonAsync(url, new { borrowerName = "Returner", expectedReturnDate = DateTime.Now.AddDays(5) });
+            Assert.Equal(HttpStatusCode.OK, edited.StatusCode);
+            var afterEdit = await api.Client.GetFromJsonAsync<BorrowRecordDto>(url);
+            Assert.Equal(("Returned", fetched.ReturnDate), (afterEdit!.Status, afterEdit.ReturnDate));
         }
 
         [Fact]

@@ -153,9 +153,8 @@ namespace LibraryAPI.Controllers
                 record.ReturnDate = dto.ReturnDate.Value;
                 record.Status = BorrowStatus.Returned;
             }
-            else
+            else if (record.ReturnDate == null)
             {
-                record.ReturnDate = null;
                 record.Status = DateTime.Now > record.ExpectedReturnDate 
                     ? BorrowStatus.Overdue 
                     : BorrowStatus.Active;
