@@ -48,7 +48,7 @@ public class BorrowRecordsController : ControllerBase
             query = query.Where(br => br.BorrowDate <= filters.BorrowDateTo.Value);
 
         if (filters.IsOverdue == true)
-            query = query.Where(br => br.Status == BorrowStatus.Active && br.DueDate < DateTime.UtcNow);
+            query = query.Where(br => (br.Status == BorrowStatus.Active || br.Status == BorrowStatus.Overdue) && br.DueDate < DateTime.UtcNow);
 
         var records = await query
             .OrderByDescending(br => br.BorrowDate)
@@ -154,7 +154,7 @@ public class BorrowRecordsController : ControllerBase
 
         // Handle return: auto-set return date if not provided
         if (dto.Status == BorrowStatus.Returned && dto.ReturnDate == null)
-            dto.ReturnDate = DateTime.UtcNow;
+            dto.ReturnDate = record.ReturnDate ?? DateTime.UtcNow;
 
         // Return the book's copy when transitioning from Active/Overdue to Returned
         if (previousStatus != BorrowStatus.Returned && dto.Status == BorrowStatus.Returned)
