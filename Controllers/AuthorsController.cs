@@ -42,7 +42,7 @@ namespace LibraryAPI.Controllers
                 Nationality = a.Nationality,
                 Biography = a.Biography,
                 DateOfBirth = a.DateOfBirth,
-                TotalBooksOwned = a.Books.Sum(b => (int?)b.Quantity) ?? 0
+                TotalBooksOwned = a.Books.Sum(b => b.Quantity)
             });
 
             return Ok(dtos);
@@ -65,7 +65,7 @@ namespace LibraryAPI.Controllers
                 Nationality = author.Nationality,
                 Biography = author.Biography,
                 DateOfBirth = author.DateOfBirth,
-                TotalBooksOwned = author.Books.Sum(b => (int?)b.Quantity) ?? 0
+                TotalBooksOwned = author.Books.Sum(b => b.Quantity)
             };
         }
 
@@ -136,7 +136,7 @@ namespace LibraryAPI.Controllers
                 Nationality = author.Nationality,
                 Biography = author.Biography,
                 DateOfBirth = author.DateOfBirth,
-                TotalBooksOwned = author.Books.Sum(b => (int?)b.Quantity) ?? 0
+                TotalBooksOwned = author.Books.Sum(b => b.Quantity)
             };
 
             return Ok(resultDto);
